@@ -135,7 +135,7 @@ public sealed class BackgroundCatalogService
                 reservedFileNames);
             var destinationPath = Path.Combine(AppRuntimePaths.ImportedBackgroundsDirectory, fileName);
 
-            AppRuntimePaths.CopyFile(sourceFilePath, destinationPath, overwrite: false, context: "background import");
+            AppRuntimePaths.CopyFile(sourceFilePath, destinationPath, overwrite: false, operationName: "background import");
             AppRuntimePaths.AppendTimestampedLine(
                 AppRuntimePaths.DesktopRuntimeLogPath,
                 $"Imported background copied to {destinationPath} from {sourceFilePath}.");
@@ -312,7 +312,7 @@ public sealed class BackgroundCatalogService
                     continue;
                 }
 
-                AppRuntimePaths.CopyFile(sourcePath, destinationPath, overwrite: false, context: "background migration");
+                AppRuntimePaths.CopyFile(sourcePath, destinationPath, overwrite: false, operationName: "background migration");
                 AppRuntimePaths.AppendTimestampedLine(
                     AppRuntimePaths.DesktopRuntimeLogPath,
                     $"MIGRATION Copied legacy imported background from {sourcePath} to {destinationPath}.");

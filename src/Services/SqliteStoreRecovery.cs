@@ -1,3 +1,4 @@
+using System.IO;
 using Microsoft.Data.Sqlite;
 
 namespace ZalreLio.Desktop.Services;
@@ -78,7 +79,7 @@ internal static class SqliteStoreRecovery
         Exception? moveFailure = null;
         try
         {
-            AppRuntimePaths.MoveFile(sourcePath, destinationPath, overwrite: true, context: "sqlite quarantine");
+            AppRuntimePaths.MoveFile(sourcePath, destinationPath, overwrite: true, operationName: "sqlite quarantine");
             result.CreatedBackupPaths.Add(destinationPath);
             return;
         }

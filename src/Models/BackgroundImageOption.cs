@@ -1,0 +1,3 @@
+namespace ZalreLio.Desktop.Models;
+
+public sealed record BackgroundImageOption(string FileName, string DisplayName, string SourcePath, bool IsBuiltIn);
