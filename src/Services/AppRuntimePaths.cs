@@ -418,7 +418,9 @@ public static partial class AppRuntimePaths
             var layout = CurrentLayout;
             // Directories are created first because a blocked write can happen before the layout
             // has been prepared. The core append does no install-root check, so logging here
-            // cannot loop back into EnsureWriteAllowed.
+            // cannot loop back into EnsureWriteAllowed. A layout whose folders lie inside the
+            // install root is refused first, so the diagnostic never lands there.
+            ValidateLayout(layout);
             EnsureLayoutDirectoriesCore(layout);
             AppendTimestampedLineCore(layout.DesktopRuntimeLogPath, message, exception);
         }
