@@ -201,7 +201,7 @@ public sealed class AnimatedGifImage : Image
         return (normalizeFrameCanvas ? "stable" : "raw") + "::" + sourcePath;
     }
 
-    private static GifAnimationData? LoadStableAnimationData(GifBitmapDecoder decoder)
+    internal static GifAnimationData? LoadStableAnimationData(GifBitmapDecoder decoder)
     {
         var logicalCanvasBounds = ReadLogicalCanvasBounds(decoder);
         var sourceFrames = new List<GifFrameData>(decoder.Frames.Count);
@@ -213,6 +213,7 @@ public sealed class AnimatedGifImage : Image
                 frame.Freeze();
             }
 
+            BitmapSource frameImage = frame;
             var frameBounds = CoerceBounds(ReadFrameBounds(frame), logicalCanvasBounds);
             // A frame with no area left after clipping is drawn across the whole canvas rather
             // than being dropped, so the frame count still matches the number of delays.
@@ -220,9 +221,19 @@ public sealed class AnimatedGifImage : Image
             {
                 frameBounds = logicalCanvasBounds;
             }
+            else if (frameBounds.Width < frame.PixelWidth || frameBounds.Height < frame.PixelHeight)
+            {
+                // A frame running past the canvas edge keeps only its part inside the canvas, so
+                // it is cropped rather than squeezed into the clipped rectangle.
+                frameImage = new CroppedBitmap(frame, new Int32Rect(
+                    0,
+                    0,
+                    Math.Min(frameBounds.Width, frame.PixelWidth),
+                    Math.Min(frameBounds.Height, frame.PixelHeight)));
+            }
 
             sourceFrames.Add(new GifFrameData(
-                frame,
+                frameImage,
                 ReadFrameDelay(frame),
                 frameBounds,
                 ReadDisposalMethod(frame)));
@@ -581,7 +592,7 @@ public sealed class AnimatedGifImage : Image
     /// Frames and FrameDelays are parallel lists; CreateAnimation indexes both by the same
     /// position, so they must be the same length.
     /// </summary>
-    private sealed class GifAnimationData
+    internal sealed class GifAnimationData
     {
         public GifAnimationData(IReadOnlyList<BitmapSource> frames, IReadOnlyList<TimeSpan> frameDelays)
         {

@@ -223,7 +223,7 @@ namespace ZalreLio.Desktop.Controls
                 // Load only the first frame to save memory
                 var bitmap = new BitmapImage();
                 bitmap.BeginInit();
-                bitmap.UriSource = new Uri(SourcePath, UriKind.Absolute);
+                bitmap.UriSource = new Uri(Path.GetFullPath(SourcePath), UriKind.Absolute);
                 // OnLoad reads the whole file during EndInit, so the file is not held open
                 // afterwards. Only the width is set, so the height scales to keep the aspect
                 // ratio.
@@ -263,8 +263,11 @@ namespace ZalreLio.Desktop.Controls
         {
             if (currentAnimation != null)
             {
-                var clock = currentAnimation.CreateClock();
-                clock.Controller?.Pause();
+                // The shown frame stays as the local value while the running animation is
+                // removed, so it stops ticking and gives its slot back until it is visible again.
+                var currentFrame = Source;
+                StopAnimation();
+                Source = currentFrame;
             }
         }
 
@@ -294,6 +297,8 @@ namespace ZalreLio.Desktop.Controls
 
                 // Add to cache
                 AnimationCache[sourcePath] = new WeakReference<GifAnimationData>(newData);
+                // A path whose data was collected is still listed, so it is moved rather than added twice.
+                CacheAccessOrder.Remove(sourcePath);
                 CacheAccessOrder.AddLast(sourcePath);
 
                 // Evict old entries if cache is too large
@@ -327,11 +332,14 @@ namespace ZalreLio.Desktop.Controls
                     var decoder = new GifBitmapDecoder(stream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
                     var frames = new List<BitmapSource>();
                     var frameDelays = new List<TimeSpan>();
+                    // Partial frames are composed onto the full canvas with their offsets and
+                    // disposal, so each cached frame is a whole picture.
+                    var composedFrames = AnimatedGifImage.LoadStableAnimationData(decoder)?.Frames;
 
                     foreach (var frame in decoder.Frames)
                     {
                         // Scale down frames to reduce memory usage (50% of original)
-                        var scaledFrame = new TransformedBitmap(frame, new ScaleTransform(0.5, 0.5));
+                        var scaledFrame = new TransformedBitmap(composedFrames![frames.Count], new ScaleTransform(0.5, 0.5));
                         scaledFrame.Freeze();
                         frames.Add(scaledFrame);
 

@@ -43,7 +43,7 @@ namespace ZalreLio.Desktop.Controls
                 nameof(BackgroundBrush), 
                 typeof(Brush), 
                 typeof(OptimizedWaveformProgressBar), 
-                new FrameworkPropertyMetadata(Brushes.Gray, FrameworkPropertyMetadataOptions.AffectsRender));
+                new FrameworkPropertyMetadata(Brushes.Gray, FrameworkPropertyMetadataOptions.AffectsRender, OnBackgroundBrushChanged));
 
         /// <summary>
         /// Dependency property for thumb brush
@@ -151,6 +151,17 @@ namespace ZalreLio.Desktop.Controls
             }
         }
 
+        /// <summary>
+        /// Called when BackgroundBrush dependency property changes - drops the bars cached with the old brush
+        /// </summary>
+        private static void OnBackgroundBrushChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            if (d is OptimizedWaveformProgressBar progressBar)
+            {
+                progressBar.cachedWaveformBitmap = null;
+            }
+        }
+
         protected override void OnRender(DrawingContext dc)
         {
             base.OnRender(dc);
@@ -252,8 +263,8 @@ namespace ZalreLio.Desktop.Controls
                 cachedWaveformBitmap.Unlock();
             }
 
-            // A rebuild happens only on these size checks or after OnRenderSizeChanged clears the
-            // bitmap. Until then the bars keep the BackgroundBrush they were drawn with.
+            // A rebuild happens only on these size checks or after OnRenderSizeChanged or a
+            // BackgroundBrush change clears the bitmap.
             lastRenderedWidth = width;
             lastRenderedHeight = height;
 
@@ -362,6 +373,18 @@ namespace ZalreLio.Desktop.Controls
                     pendingSeekValue = null;
                 }
                 e.Handled = true;
+            }
+        }
+
+        protected override void OnLostMouseCapture(System.Windows.Input.MouseEventArgs e)
+        {
+            base.OnLostMouseCapture(e);
+            // Capture lost before the release (for example the window was deactivated) ends the
+            // drag without a seek. The release itself clears the flag before it lets capture go.
+            if (isDragging)
+            {
+                isDragging = false;
+                pendingSeekValue = null;
             }
         }
 
