@@ -1,5 +1,6 @@
 using System.IO;
 using Microsoft.Data.Sqlite;
+using SQLitePCL;
 
 namespace ZalreLio.Desktop.Services;
 
@@ -32,8 +33,8 @@ internal static class SqliteStoreRecovery
         // Only corruption-style failures match. Other errors, such as a locked database, are not
         // recoverable here.
         return exception is SqliteException sqlite &&
-               (sqlite.SqliteErrorCode == 11 ||
-                sqlite.SqliteErrorCode == 26 ||
+               (sqlite.SqliteErrorCode == raw.SQLITE_CORRUPT ||
+                sqlite.SqliteErrorCode == raw.SQLITE_NOTADB ||
                 sqlite.Message.Contains("malformed", StringComparison.OrdinalIgnoreCase) ||
                 sqlite.Message.Contains("not a database", StringComparison.OrdinalIgnoreCase));
     }
