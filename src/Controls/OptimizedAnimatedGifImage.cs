@@ -344,8 +344,7 @@ namespace ZalreLio.Desktop.Controls
                         frames.Add(scaledFrame);
 
                         // Get frame delay
-                        var delay = ReadFrameDelay(frame);
-                        frameDelays.Add(delay);
+                        frameDelays.Add(ReadFrameDelay(frame));
                     }
 
                     return new GifAnimationData(frames, frameDelays);

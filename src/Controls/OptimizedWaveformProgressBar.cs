@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 
 namespace ZalreLio.Desktop.Controls
@@ -132,8 +131,6 @@ namespace ZalreLio.Desktop.Controls
         /// Pending seek value during drag
         /// </summary>
         private double? pendingSeekValue;
-
-        private DoubleAnimation? valueAnimation;
 
         public OptimizedWaveformProgressBar()
         {
@@ -310,12 +307,12 @@ namespace ZalreLio.Desktop.Controls
             if (progressWidth > 0)
             {
                 // Area covering the played portion
-                var clipRect = new Rect(0, 0, progressWidth, height);
+                var playedRect = new Rect(0, 0, progressWidth, height);
                 
                 // Draw played portion with foreground brush
                 var playedBrush = ForegroundBrush.Clone();
                 playedBrush.Opacity = 0.7;
-                dc.DrawRectangle(playedBrush, null, clipRect);
+                dc.DrawRectangle(playedBrush, null, playedRect);
             }
         }
 
@@ -325,8 +322,8 @@ namespace ZalreLio.Desktop.Controls
         private void RenderThumb(DrawingContext dc, double width, double height)
         {
             var ratio = NormalizeValue(Value);
-            // The thumb is centred on the progress edge, so at 0 or 100 half of the 7 DIP circle
-            // extends past the control.
+            // The thumb is centred on the progress edge, so at 0 or 100 half of the circle, 7 DIP in
+            // radius, extends past the control.
             var thumbX = width * ratio;
             var thumbY = height / 2;
 
