@@ -162,7 +162,7 @@ public sealed class BackgroundCatalogService
     }
 
     private static List<BackgroundImageOption> LoadOptions(
-        string directoryPath,
+        string? directoryPath,
         bool isBuiltIn,
         CancellationToken cancellationToken)
     {
@@ -215,7 +215,7 @@ public sealed class BackgroundCatalogService
         }
     }
 
-    private static IEnumerable<string> EnumerateSupportedFiles(string directoryPath)
+    private static IEnumerable<string> EnumerateSupportedFiles(string? directoryPath)
     {
         // A null or blank path, as when no bundled directory was found, yields no files.
         if (string.IsNullOrWhiteSpace(directoryPath))
@@ -260,7 +260,7 @@ public sealed class BackgroundCatalogService
         {
             // Walks from the start directory up to the root, so each level is tried nearest first,
             // and "Accest" is tried before "Assets" at each level.
-            for (var current = new DirectoryInfo(startDirectory!); current is not null; current = current.Parent)
+            for (var current = new DirectoryInfo(startDirectory); current is not null; current = current.Parent)
             {
                 foreach (var candidateName in CandidateAssetDirectories)
                 {
